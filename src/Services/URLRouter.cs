@@ -73,25 +73,27 @@ public class URLRouter
             {
                 // Still strip tracking for the API-supplied URL
                 var url2 = urlToRoute;
-                if (_store.State.Settings.StripTrackingParameters)
-                    url2 = URLProcessing.StripTrackingParameters(url2);
                 if (_store.State.Settings.ExpandShortURLsMode != ExpandShortURLsMode.Never)
                     url2 = await URLProcessing.ExpandShortURL(url2, 5, customShortHosts);
+                if (_store.State.Settings.StripTrackingParameters)
+                    url2 = URLProcessing.StripTrackingParameters(url2);
                 Perform(overrideDecision, url2, source, apiMethod);
                 return;
             }
 
             var finalUrl = urlToRoute;
-            if (_store.State.Settings.StripTrackingParameters)
-                finalUrl = URLProcessing.StripTrackingParameters(finalUrl);
-
+            // Expanded first, so that the tracking parameters of the link it leads to are
+            // stripped too.
             if (_store.State.Settings.ExpandShortURLsMode != ExpandShortURLsMode.Never)
                 finalUrl = await URLProcessing.ExpandShortURL(finalUrl, 5, customShortHosts);
 
+            if (_store.State.Settings.StripTrackingParameters)
+                finalUrl = URLProcessing.StripTrackingParameters(finalUrl);
+
             var modifiers = GetCurrentModifierKeys();
             var isShort = URLProcessing.IsShortURL(finalUrl, customShortHosts);
-            // This set holds process names such as "chrome", not registry keys, so it matches only
-            // targets whose RegistryKey equals a process name.
+            // This set holds process names such as "chrome"; targets are matched to them by the
+            // file name of their executable.
             var runningKeys = GetRunningBrowserRegistryKeys();
 
             var context = new IncomingContext(finalUrl, null, modifiers, apiMethod, isShort, runningKeys);
@@ -111,7 +113,7 @@ public class URLRouter
         // SortIndex comes first, so index 0 is the top browser.
         var browsers = _store.State.Browsers.Where(b => !b.IsHidden).OrderBy(b => b.SortIndex).ToList();
         var runningKeys = GetRunningBrowserRegistryKeys();
-        var running = browsers.Where(b => b.RegistryKey != null && runningKeys.Contains(b.RegistryKey)).ToList();
+        var running = browsers.Where(b => RulesEngine.IsRunning(b, runningKeys)).ToList();
 
         switch (decision.Type)
         {

@@ -200,7 +200,7 @@ public partial class RuleEditorDialog : Window
     private void UpdateConditionalPanels()
     {
         var behavior = GetSelectedBehavior();
-        BrowserSelectionPanel.Visibility = behavior == RuleBehavior.OpenInBrowser ? Visibility.Visible : Visibility.Collapsed;
+        BrowserSelectionPanel.Visibility = behavior == RuleBehavior.OpenSpecific ? Visibility.Visible : Visibility.Collapsed;
         CustomBrowsersPanel.Visibility = behavior == RuleBehavior.PromptCustom ? Visibility.Visible : Visibility.Collapsed;
     }
 
@@ -274,7 +274,7 @@ public partial class RuleEditorDialog : Window
         List<string> customIds = new();
         // Only the field for the chosen behavior is filled; the other stays null or empty, so
         // switching behavior discards the hidden selection.
-        if (behavior == RuleBehavior.OpenInBrowser)
+        if (behavior == RuleBehavior.OpenSpecific)
         {
             // A browserId stays null when nothing is selected, e.g. when the rule's stored browser
             // is hidden and so never appeared in BrowserCombo.
