@@ -26,7 +26,7 @@ public static class NativeMessagingInstaller
     /// </summary>
     public static void InstallAll()
     {
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrowserChooser");
+        var folder = PersistenceController.DefaultFolder;
         var exe = Environment.ProcessPath!;
         // Chrome and Edge read the same manifest format, so they share one file.
         var chromium = new HostManifest { Path = exe, AllowedOrigins = new[] { $"chrome-extension://{ChromiumExtensionId}/" } };
