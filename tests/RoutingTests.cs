@@ -87,9 +87,11 @@ public sealed class RoutingTests : IDisposable
     [Fact]
     public async Task BestAllApiSkipsTheRules()
     {
-        await Route("x-browser-chooser://best.all/?url=" + Uri.EscapeDataString(Docs));
+        // The target's own escapes (an ampersand and a percent sign in a value) stay escaped.
+        var target = Docs + "&q=a%26b%25";
+        await Route("x-browser-chooser://best.all/?url=" + Uri.EscapeDataString(target));
 
-        Assert.Equal(("firefox", Docs), (_store.State.LastOpen?.BrowserID, _store.State.LastOpen?.Url));
+        Assert.Equal(("firefox", target), (_store.State.LastOpen?.BrowserID, _store.State.LastOpen?.Url));
     }
 
     [Fact]

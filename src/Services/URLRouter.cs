@@ -298,9 +298,9 @@ public class URLRouter
         // or fall back to path-embedded form for compatibility.
         var query = System.Web.HttpUtility.ParseQueryString(url.Query);
         var urlParam = query["url"];
-        // The url query value is unescaped once more after query parsing, and only http or https
-        // targets are accepted.
-        if (urlParam != null && Uri.TryCreate(Uri.UnescapeDataString(urlParam), UriKind.Absolute, out var queryUrl) && IsWebUrl(queryUrl))
+        // Query parsing has already unescaped the url value once, so the target's own escapes are
+        // kept; only http or https targets are accepted.
+        if (urlParam != null && Uri.TryCreate(urlParam, UriKind.Absolute, out var queryUrl) && IsWebUrl(queryUrl))
         {
             return (apiMethod, queryUrl);
         }

@@ -353,7 +353,7 @@ namespace BrowserChooser.Views
 
             try
             {
-                var icon = System.Drawing.Icon.ExtractAssociatedIcon(browser.ExecutablePath);
+                using var icon = System.Drawing.Icon.ExtractAssociatedIcon(browser.ExecutablePath);
                 if (icon == null) return null;
 
                 using (var bitmap = icon.ToBitmap())

@@ -99,7 +99,7 @@ public partial class RuleEditorDialog : Window
         CustomBrowserCheckboxes.Children.Clear();
         var selectedIDs = _rule.Action.CustomPromptTargetIDs.ToHashSet();
         // Same filter and order as PopulateBrowserCombo; IDs of hidden browsers already in
-        // CustomPromptTargetIDs get no checkbox and are lost on save.
+        // CustomPromptTargetIDs get no checkbox, and Done_Click keeps them.
         foreach (var b in _browsers.Where(b => !b.IsHidden).OrderBy(b => b.SortIndex))
         {
             var cb = new CheckBox
@@ -276,16 +276,20 @@ public partial class RuleEditorDialog : Window
         // switching behavior discards the hidden selection.
         if (behavior == RuleBehavior.OpenSpecific)
         {
-            // A browserId stays null when nothing is selected, e.g. when the rule's stored browser
-            // is hidden and so never appeared in BrowserCombo.
+            // With nothing selected, e.g. when the rule's stored browser is hidden and so never
+            // appeared in BrowserCombo, the stored target is kept.
             if (BrowserCombo.SelectedItem is ComboBoxItem item && item.Tag is string id)
                 browserId = id;
+            else
+                browserId = _rule.Action.BrowserTargetID;
         }
         else if (behavior == RuleBehavior.PromptCustom)
         {
             customIds = CustomBrowserCheckboxes.Children.OfType<CheckBox>()
                 .Where(cb => cb.IsChecked == true && cb.Tag is string)
                 .Select(cb => (string)cb.Tag)
+                // Hidden browsers get no checkbox, so their stored IDs are kept as they were.
+                .Concat(_rule.Action.CustomPromptTargetIDs.Where(id => _browsers.Any(b => b.Id == id && b.IsHidden)))
                 .ToList();
         }
 
