@@ -167,10 +167,9 @@ public partial class App : WpfApplication
                 {
                     break;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // Suppress the error and wait before retrying.
-                    _ = ex;
                     // The one-second pause keeps a persistent pipe error from spinning the loop.
                     await Task.Delay(1000, token);
                 }

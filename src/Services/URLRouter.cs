@@ -54,57 +54,48 @@ public class URLRouter
 
     public async Task HandleIncomingURLAsync(Uri url, IncomingURLSource source)
     {
-        try
+        EnsureBrowsersDiscoveredIfNeeded();
+
+        // Non-API links pass through unchanged with a null method; API links yield the method
+        // name and the embedded web URL when one can be parsed.
+        var (apiMethod, urlToRoute) = ParseAPIMethodIfNeeded(url);
+
+        // Check for API method override that bypasses rules
+        var customShortHosts = GetCustomShortURLHosts();
+        // Override methods skip the rules engine entirely; "open" and unknown methods fall
+        // through to normal rule evaluation with the method still in the context.
+        var overrideDecision = ApiOverrideDecision(apiMethod);
+        if (overrideDecision != null)
         {
-            EnsureBrowsersDiscoveredIfNeeded();
-
-            // Non-API links pass through unchanged with a null method; API links yield the method
-            // name and the embedded web URL when one can be parsed.
-            var result = ParseAPIMethodIfNeeded(url);
-            var apiMethod = result.apiMethod;
-            var urlToRoute = result.url;
-
-            // Check for API method override that bypasses rules
-            var customShortHosts = GetCustomShortURLHosts();
-            // Override methods skip the rules engine entirely; "open" and unknown methods fall
-            // through to normal rule evaluation with the method still in the context.
-            var overrideDecision = ApiOverrideDecision(apiMethod);
-            if (overrideDecision != null)
-            {
-                // Still strip tracking for the API-supplied URL
-                var url2 = urlToRoute;
-                if (_store.State.Settings.ExpandShortURLsMode != ExpandShortURLsMode.Never)
-                    url2 = await URLProcessing.ExpandShortURL(url2, 5, customShortHosts);
-                if (_store.State.Settings.StripTrackingParameters)
-                    url2 = URLProcessing.StripTrackingParameters(url2);
-                Perform(overrideDecision, url2, source, apiMethod);
-                return;
-            }
-
-            var finalUrl = urlToRoute;
-            // Expanded first, so that the tracking parameters of the link it leads to are
-            // stripped too.
+            // Still strip tracking for the API-supplied URL
+            var apiUrl = urlToRoute;
             if (_store.State.Settings.ExpandShortURLsMode != ExpandShortURLsMode.Never)
-                finalUrl = await URLProcessing.ExpandShortURL(finalUrl, 5, customShortHosts);
-
+                apiUrl = await URLProcessing.ExpandShortURL(apiUrl, 5, customShortHosts);
             if (_store.State.Settings.StripTrackingParameters)
-                finalUrl = URLProcessing.StripTrackingParameters(finalUrl);
-
-            var modifiers = GetCurrentModifierKeys();
-            var isShort = URLProcessing.IsShortURL(finalUrl, customShortHosts);
-            // This set holds process names such as "chrome"; targets are matched to them by the
-            // file name of their executable.
-            var runningKeys = GetRunningBrowserRegistryKeys();
-
-            var context = new IncomingContext(finalUrl, null, modifiers, apiMethod, isShort, runningKeys);
-
-            var decision = _engine.Decide(_store.State, context);
-            Perform(decision, finalUrl, source, apiMethod);
+                apiUrl = URLProcessing.StripTrackingParameters(apiUrl);
+            Perform(overrideDecision, apiUrl, source, apiMethod);
+            return;
         }
-        catch (Exception)
-        {
-            throw;
-        }
+
+        var finalUrl = urlToRoute;
+        // Expanded first, so that the tracking parameters of the link it leads to are
+        // stripped too.
+        if (_store.State.Settings.ExpandShortURLsMode != ExpandShortURLsMode.Never)
+            finalUrl = await URLProcessing.ExpandShortURL(finalUrl, 5, customShortHosts);
+
+        if (_store.State.Settings.StripTrackingParameters)
+            finalUrl = URLProcessing.StripTrackingParameters(finalUrl);
+
+        var modifiers = GetCurrentModifierKeys();
+        var isShort = URLProcessing.IsShortURL(finalUrl, customShortHosts);
+        // This set holds process names such as "chrome"; targets are matched to them by the
+        // file name of their executable.
+        var runningKeys = GetRunningBrowserRegistryKeys();
+
+        var context = new IncomingContext(finalUrl, null, modifiers, apiMethod, isShort, runningKeys);
+
+        var decision = _engine.Decide(_store.State, context);
+        Perform(decision, finalUrl, source, apiMethod);
     }
 
     private void Perform(DecisionResult decision, Uri url, IncomingURLSource source, string? apiMethod)

@@ -98,58 +98,51 @@ public class PromptWindowController : IPromptController
         // Choose or Dismiss is called.
         dispatcher?.Invoke(() =>
         {
+            _window = new PromptWindow(url, candidates, title, style, showBrowserNames, showURL, iconSize, styleSettings);
+            _window.BrowserSelected += OnBrowserSelected;
+            _window.PromptDismissed += OnPromptDismissed;
+            
+            // Temporarily set Topmost to ensure it comes to front
+            _window.Topmost = true;
+            _window.Show();
+            _window.Activate();
+            _window.Focus();
+            
+            // Try Win32 approach: get the foreground window's thread and attach
+            // so that the foreground change is allowed
             try
             {
-                _window = new PromptWindow(url, candidates, title, style, showBrowserNames, showURL, iconSize, styleSettings);
-                _window.BrowserSelected += OnBrowserSelected;
-                _window.PromptDismissed += OnPromptDismissed;
-                
-                // Temporarily set Topmost to ensure it comes to front
-                _window.Topmost = true;
-                _window.Show();
-                _window.Activate();
-                _window.Focus();
-                
-                // Try Win32 approach: get the foreground window's thread and attach
-                // so that the foreground change is allowed
-                try
+                var hwnd = new WindowInteropHelper(_window).Handle;
+                // The handle is zero when no native window exists; then only the WPF Show and
+                // Activate calls above apply.
+                if (hwnd != IntPtr.Zero)
                 {
-                    var hwnd = new WindowInteropHelper(_window).Handle;
-                    // The handle is zero when no native window exists; then only the WPF Show and
-                    // Activate calls above apply.
-                    if (hwnd != IntPtr.Zero)
+                    // Get foreground window and its thread
+                    var foreground = GetForegroundWindow();
+                    uint foregroundThread = GetWindowThreadProcessId(foreground, out uint _);
+                    uint currentThread = GetCurrentThreadId();
+                    
+                    bool attached = false;
+                    if (foregroundThread != currentThread)
                     {
-                        // Get foreground window and its thread
-                        var foreground = GetForegroundWindow();
-                        uint foregroundThread = GetWindowThreadProcessId(foreground, out uint _);
-                        uint currentThread = GetCurrentThreadId();
-                        
-                        bool attached = false;
-                        if (foregroundThread != currentThread)
-                        {
-                            // Attach threads to allow focus changes
-                            attached = AttachThreadInput(currentThread, foregroundThread, true);
-                        }
-                        
-                        ShowWindow(hwnd, SW_SHOW);
-                        SetForegroundWindow(hwnd);
-                        
-                        // Detaches only when the attach succeeded, so no link is left between the
-                        // two threads.
-                        if (attached)
-                        {
-                            AttachThreadInput(currentThread, foregroundThread, false);
-                        }
+                        // Attach threads to allow focus changes
+                        attached = AttachThreadInput(currentThread, foregroundThread, true);
+                    }
+                    
+                    ShowWindow(hwnd, SW_SHOW);
+                    SetForegroundWindow(hwnd);
+                    
+                    // Detaches only when the attach succeeded, so no link is left between the
+                    // two threads.
+                    if (attached)
+                    {
+                        AttachThreadInput(currentThread, foregroundThread, false);
                     }
                 }
-                catch
-                {
-                    // Ignore if we can't use Win32 API
-                }
             }
-            catch (Exception)
+            catch
             {
-                throw;
+                // Ignore if we can't use Win32 API
             }
         });
     }

@@ -302,12 +302,7 @@ public partial class RuleEditorDialog : Window
             Priority = priority,
             Condition = new RuleCondition(
                 conditions.Count > 0 ? conditions[0] : null,
-                conditions,
-                null,
-                null,
-                null,
-                false,
-                false
+                conditions
             ),
             Action = new RuleAction(behavior, browserId, customIds),
         };
