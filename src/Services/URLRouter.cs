@@ -90,9 +90,9 @@ public class URLRouter
         var isShort = URLProcessing.IsShortURL(finalUrl, customShortHosts);
         // This set holds process names such as "chrome"; targets are matched to them by the
         // file name of their executable.
-        var runningKeys = GetRunningBrowserRegistryKeys();
+        var runningProcessNames = GetRunningBrowserProcessNames();
 
-        var context = new IncomingContext(finalUrl, null, modifiers, apiMethod, isShort, runningKeys);
+        var context = new IncomingContext(finalUrl, null, modifiers, apiMethod, isShort, runningProcessNames);
 
         var decision = _engine.Decide(_store.State, context);
         Perform(decision, finalUrl, source, apiMethod);
@@ -103,8 +103,8 @@ public class URLRouter
         // Hidden browsers are never offered or chosen by the Best and Prompt decisions; lowest
         // SortIndex comes first, so index 0 is the top browser.
         var browsers = _store.State.Browsers.Where(b => !b.IsHidden).OrderBy(b => b.SortIndex).ToList();
-        var runningKeys = GetRunningBrowserRegistryKeys();
-        var running = browsers.Where(b => RulesEngine.IsRunning(b, runningKeys)).ToList();
+        var runningProcessNames = GetRunningBrowserProcessNames();
+        var running = browsers.Where(b => RulesEngine.IsRunning(b, runningProcessNames)).ToList();
 
         switch (decision.Type)
         {
@@ -118,7 +118,7 @@ public class URLRouter
                 if (browsers.Count > 0)
                     Open(url, browsers[0].Id, source, apiMethod);
                 else
-                    PromptAll(url, browsers, source, apiMethod);
+                    ShowPrompt(url, browsers, source, apiMethod);
                 break;
 
             case DecisionType.BestRunning:
@@ -127,28 +127,28 @@ public class URLRouter
                 else if (browsers.Count > 0)
                     Open(url, browsers[0].Id, source, apiMethod);
                 else
-                    PromptAll(url, browsers, source, apiMethod);
+                    ShowPrompt(url, browsers, source, apiMethod);
                 break;
 
             case DecisionType.PromptAll:
-                PromptAll(url, browsers, source, apiMethod);
+                ShowPrompt(url, browsers, source, apiMethod);
                 break;
 
             case DecisionType.PromptRunning:
                 // No fallback: with nothing running the picker is given an empty list.
-                PromptAll(url, running, source, apiMethod);
+                ShowPrompt(url, running, source, apiMethod);
                 break;
 
             case DecisionType.PromptCustom:
                 // Picker order follows SortIndex, not the order of the rule's ID list.
                 var ids = decision.CustomTargetIDs ?? new List<string>();
                 var custom = browsers.Where(b => ids.Contains(b.Id)).ToList();
-                PromptAll(url, custom, source, apiMethod);
+                ShowPrompt(url, custom, source, apiMethod);
                 break;
         }
     }
 
-    private void PromptAll(Uri url, List<BrowserTarget> candidates, IncomingURLSource source, string? apiMethod)
+    private void ShowPrompt(Uri url, List<BrowserTarget> candidates, IncomingURLSource source, string? apiMethod)
     {
         var settings = _store.State.Settings;
         // A limit of 0 or less still shows one entry; e.g. limit 3 with 5 candidates shows the
@@ -408,7 +408,7 @@ public class URLRouter
         return set;
     }
 
-    private static HashSet<string> GetRunningBrowserRegistryKeys()
+    private static HashSet<string> GetRunningBrowserProcessNames()
     {
         var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         try

@@ -181,23 +181,23 @@ namespace BrowserChooser.Views
             // The primary tile is about a third larger than the others. An iconSize of 48 gives
             // 64.
             var primarySize = (int)(_iconSize * 1.34);
-            // This is the radius of the ring, not the canvas centre. With an iconSize of 48 the
-            // radius is 120, the canvas is 120*2+48+40 = 328 wide, and the real centre is at 164.
-            var centerX = _iconSize * 2.5;
-            var centerY = _iconSize * 2.5;
+            // The radius of the ring. With an iconSize of 48 the radius is 120, the canvas is
+            // 120*2+48+40 = 328 wide, and the centre is at 164.
+            var radiusX = _iconSize * 2.5;
+            var radiusY = _iconSize * 2.5;
 
             // Calculate canvas size
-            var canvasSize = centerX * 2 + _iconSize + 40;
+            var canvasSize = radiusX * 2 + _iconSize + 40;
             BrowserCanvasCircle.Width = canvasSize;
             BrowserCanvasCircle.Height = canvasSize;
 
-            var actualCenterX = canvasSize / 2;
-            var actualCenterY = canvasSize / 2;
+            var centerX = canvasSize / 2;
+            var centerY = canvasSize / 2;
 
             // Add primary browser (first one)
             var primaryTile = CreateBrowserTile(_candidates[0], 0, primarySize);
-            Canvas.SetLeft(primaryTile, actualCenterX - primarySize / 2.0);
-            Canvas.SetTop(primaryTile, actualCenterY - primarySize / 2.0);
+            Canvas.SetLeft(primaryTile, centerX - primarySize / 2.0);
+            Canvas.SetTop(primaryTile, centerY - primarySize / 2.0);
             BrowserCanvasCircle.Children.Add(primaryTile);
 
             // Add secondary browsers in circle
@@ -212,8 +212,8 @@ namespace BrowserChooser.Views
                     var angle = (2 * Math.PI * i) / secondaryCount - Math.PI / 2;
                     // The offset of half an icon places the tile's top-left corner so that the
                     // tile's centre lies on the circle.
-                    var x = actualCenterX + centerX * Math.Cos(angle) - _iconSize / 2.0;
-                    var y = actualCenterY + centerY * Math.Sin(angle) - _iconSize / 2.0;
+                    var x = centerX + radiusX * Math.Cos(angle) - _iconSize / 2.0;
+                    var y = centerY + radiusY * Math.Sin(angle) - _iconSize / 2.0;
 
                     var secondaryTile = CreateBrowserTile(_candidates[i + 1], i + 1);
                     Canvas.SetLeft(secondaryTile, x);
