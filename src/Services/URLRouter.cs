@@ -195,11 +195,11 @@ public class URLRouter
         var exe = browser.ExecutablePath;
         // A missing or deleted executable triggers a fallback to the top visible browser whose
         // file exists.
-        if (exe == null || !System.IO.File.Exists(exe))
+        if (exe == null || !File.Exists(exe))
         {
             // Fallback to first visible installed browser
             var fallback = _store.State.Browsers
-                .Where(b => !b.IsHidden && b.ExecutablePath != null && System.IO.File.Exists(b.ExecutablePath))
+                .Where(b => !b.IsHidden && b.ExecutablePath != null && File.Exists(b.ExecutablePath))
                 .OrderBy(b => b.SortIndex)
                 .FirstOrDefault();
             if (fallback != null)

@@ -15,9 +15,9 @@ using BrowserChooser.Models;
 
 namespace BrowserChooser.Views
 {
-    public partial class PromptWindow : System.Windows.Window
+    public partial class PromptWindow : Window
     {
-        private readonly System.Uri _url;
+        private readonly Uri _url;
         private readonly List<BrowserTarget> _candidates;
         private readonly PromptStyle _style;
         private readonly bool _showBrowserNames;
@@ -30,7 +30,7 @@ namespace BrowserChooser.Views
         public event Action? PromptDismissed;
 
         public PromptWindow(
-            System.Uri url,
+            Uri url,
             List<BrowserTarget> candidates,
             string title,
             PromptStyle style,
@@ -120,7 +120,7 @@ namespace BrowserChooser.Views
                 throw new ArgumentException("Hex color must be 3, 4, 6, or 8 characters");
             }
             
-            return System.Windows.Media.Color.FromArgb(a, r, g, b);
+            return Color.FromArgb(a, r, g, b);
         }
 
         private void BuildLayout()
@@ -231,7 +231,7 @@ namespace BrowserChooser.Views
             
             var panel = new StackPanel
             {
-                Orientation = System.Windows.Controls.Orientation.Vertical,
+                Orientation = Orientation.Vertical,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(8, 4, 8, 4),
                 Cursor = Cursors.Hand,
@@ -239,11 +239,11 @@ namespace BrowserChooser.Views
             };
 
             // Browser icon - get from EXE or fallback to letter
-            var iconImage = new System.Windows.Controls.Image
+            var iconImage = new Image
             {
                 Width = size,
                 Height = size,
-                Stretch = System.Windows.Media.Stretch.Uniform,
+                Stretch = Stretch.Uniform,
                 HorizontalAlignment = HorizontalAlignment.Center
             };
 
@@ -256,23 +256,23 @@ namespace BrowserChooser.Views
             {
                 // Fallback to letter if no icon available
                 iconImage.Visibility = Visibility.Collapsed;
-                var fallbackIcon = new System.Windows.Controls.TextBlock
+                var fallbackIcon = new TextBlock
                 {
                     Text = browser.EffectiveDisplayName.Length > 0
                         ? browser.EffectiveDisplayName.Substring(0, 1).ToUpperInvariant()
                         : "?",
                     FontSize = size * 0.5,
-                    FontWeight = System.Windows.FontWeights.Bold,
-                    Foreground = this.TryFindResource("TextOnAccentFillColorPrimaryBrush") as System.Windows.Media.Brush ?? System.Windows.Media.Brushes.White,
+                    FontWeight = FontWeights.Bold,
+                    Foreground = this.TryFindResource("TextOnAccentFillColorPrimaryBrush") as Brush ?? Brushes.White,
                     HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center
                 };
 
-                var iconBorder = new System.Windows.Controls.Border
+                var iconBorder = new Border
                 {
                     Width = size,
                     Height = size,
-                    Background = this.TryFindResource("AccentFillColorDefaultBrush") as System.Windows.Media.Brush ?? new SolidColorBrush(System.Windows.Media.Color.FromRgb(100, 140, 200)),
+                    Background = this.TryFindResource("AccentFillColorDefaultBrush") as Brush ?? new SolidColorBrush(Color.FromRgb(100, 140, 200)),
                     CornerRadius = new CornerRadius(size / 4.0),
                     Child = fallbackIcon,
                     HorizontalAlignment = HorizontalAlignment.Center
@@ -291,11 +291,11 @@ namespace BrowserChooser.Views
             // Keyboard shortcut hint
             if (index < 9)
             {
-                var shortcutText = new System.Windows.Controls.TextBlock
+                var shortcutText = new TextBlock
                 {
                     Text = $"Ctrl+{index + 1}",
                     FontSize = 9,
-                    Foreground = this.TryFindResource("TextFillColorSecondaryBrush") as System.Windows.Media.Brush ?? new SolidColorBrush(System.Windows.Media.Color.FromRgb(150, 150, 150)),
+                    Foreground = this.TryFindResource("TextFillColorSecondaryBrush") as Brush ?? new SolidColorBrush(Color.FromRgb(150, 150, 150)),
                     HorizontalAlignment = HorizontalAlignment.Center,
                     Margin = new Thickness(0, 2, 0, 0)
                 };
@@ -305,12 +305,12 @@ namespace BrowserChooser.Views
             // Browser name (if enabled)
             if (_showBrowserNames)
             {
-                var nameText = new System.Windows.Controls.TextBlock
+                var nameText = new TextBlock
                 {
                     Text = browser.EffectiveDisplayName,
                     FontSize = 11,
-                    TextTrimming = System.Windows.TextTrimming.CharacterEllipsis,
-                    TextAlignment = System.Windows.TextAlignment.Center,
+                    TextTrimming = TextTrimming.CharacterEllipsis,
+                    TextAlignment = TextAlignment.Center,
                     HorizontalAlignment = HorizontalAlignment.Center,
                     MaxWidth = size + 16,
                     Margin = new Thickness(0, 2, 0, 0)
@@ -364,7 +364,7 @@ namespace BrowserChooser.Views
                         return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
                             hBitmap,
                             IntPtr.Zero,
-                            System.Windows.Int32Rect.Empty,
+                            Int32Rect.Empty,
                             BitmapSizeOptions.FromEmptyOptions());
                     }
                     finally
@@ -437,14 +437,14 @@ namespace BrowserChooser.Views
             PromptDismissed?.Invoke();
         }
 
-        protected override void OnSourceInitialized(System.EventArgs e)
+        protected override void OnSourceInitialized(EventArgs e)
         {
             base.OnSourceInitialized(e);
             try
             {
                 EnableBlur();
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 // If blur fails, the window still works with its normal background
             }

@@ -93,7 +93,7 @@ public class PromptWindowController : IPromptController
             return;
         }
 
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         // With no application dispatcher no window appears, but the prompt stays presented until
         // Choose or Dismiss is called.
         dispatcher?.Invoke(() =>
@@ -177,7 +177,7 @@ public class PromptWindowController : IPromptController
         
         if (_window != null)
         {
-            var dispatcher = System.Windows.Application.Current?.Dispatcher;
+            var dispatcher = Application.Current?.Dispatcher;
             dispatcher?.Invoke(() =>
             {
                 try
